@@ -1,0 +1,14 @@
+/*
+ * Messenger message whose only payload is the bool held by ValueChangedMessage.
+ */
+using Microsoft.Toolkit.Mvvm.Messaging.Messages;
+
+namespace Talrizo.RCM.Models
+{
+    class TestRequestMessage : ValueChangedMessage<bool>
+    {
+        public TestRequestMessage(bool value) : base(value)
+        {
+        }
+    }
+}
