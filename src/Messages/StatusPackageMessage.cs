@@ -2,7 +2,7 @@
  * Wraps a decoded StatusPackage for the messenger; RCMCommunicator sends it with the serial port
  * name as token.
  */
-using Microsoft.Toolkit.Mvvm.Messaging.Messages;
+using CommunityToolkit.Mvvm.Messaging.Messages;
 using Talrizo.RCM.Models;
 
 namespace Talrizo.RCM.Messages

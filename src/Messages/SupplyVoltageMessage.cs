@@ -1,7 +1,7 @@
 /*
  * Carries a supply voltage reading, already divided by 1000, sent with an empty token.
  */
-using Microsoft.Toolkit.Mvvm.Messaging.Messages;
+using CommunityToolkit.Mvvm.Messaging.Messages;
 
 namespace Talrizo.RCM.Messages
 {

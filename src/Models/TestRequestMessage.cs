@@ -1,7 +1,7 @@
 /*
  * Messenger message whose only payload is the bool held by ValueChangedMessage.
  */
-using Microsoft.Toolkit.Mvvm.Messaging.Messages;
+using CommunityToolkit.Mvvm.Messaging.Messages;
 
 namespace Talrizo.RCM.Models
 {

@@ -6,14 +6,11 @@
  * and the communicator's Loading event drives IsLoading. StartLogging must run before any sample
  * is kept, because the message handler ignores packages while IsLogging is false.
  */
-using Talrizo.RCM.Definitions;
 using Talrizo.RCM.Hardware.RCM;
-using Talrizo.RCM.Hardware.RCM.Commands;
-using Talrizo.RCM.Hardware.RCM.Info;
 using Talrizo.RCM.Messages;
 
-using Microsoft.Toolkit.Mvvm.Input;
-using Microsoft.Toolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Win32;
 
 using OxyPlot;

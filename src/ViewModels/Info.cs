@@ -8,13 +8,11 @@
  * pass/fail visibility and the time of the last test.
  */
 using Talrizo.RCM.Hardware.RCM;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
-using Microsoft.Toolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Media;
-using Talrizo.Services;
 using System;
-using static Talrizo.RCM.Hardware.RCM.RCMDataFrame;
 using System.Collections.ObjectModel;
 using Talrizo.RCM.Modals;
 using System.Windows;

@@ -7,8 +7,8 @@
 using System;
 using System.Collections.ObjectModel;
 using Talrizo.RCM.Hardware;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace Talrizo.RCM.ViewModels
 {

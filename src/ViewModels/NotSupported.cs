@@ -2,7 +2,7 @@
  * Placeholder page shown for devices whose serial number fails the compatibility check. It has
  * nothing to release.
  */
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Talrizo.RCM.ViewModels
 {

@@ -1,7 +1,7 @@
 /*
  * Start-page tab labelled "Residual Current Monitoring". It holds no resources.
  */
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Talrizo.RCM.ViewModels
 {

@@ -3,8 +3,8 @@
  * device's tab, and a Dispose that every page must implement.
  */
 using System;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace Talrizo.RCM.ViewModels
 {

@@ -15,7 +15,7 @@ using System.IO.Ports;
 using Talrizo.RCM.Models;
 using Talrizo.RCM.Messages;
 using System.Threading;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Timer = System.Timers.Timer;
 
 namespace Talrizo.RCM.Hardware.RCM

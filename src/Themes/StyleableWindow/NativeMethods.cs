@@ -22,4 +22,14 @@ namespace Talrizo.RCM.Themes.StyleableWindow
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         internal static extern bool EnableMenuItem(IntPtr hMenu, uint uIDEnableItem, uint uEnable);
     }
+
+    internal enum WIN32WindowMessages : uint
+    {
+        WM_SYSCOMMAND = 0x0112
+    }
+
+    internal enum TRACKPOPUPMENUWINAPISTYLE : uint
+    {
+        TPM_RETURNCMD = 0x0100
+    }
 }
