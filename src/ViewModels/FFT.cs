@@ -275,7 +275,7 @@ namespace Talrizo.RCM.ViewModels
         /// </summary>
         private void Rcm_FftMeasurementSelection(object sender, string e)
         {
-            SetProperty(ref _fftMeasurementSelection, e);
+            SetProperty(ref _fftMeasurementSelection, e, "FftMeasurementSelection");
         }
 
         /// <summary>
@@ -286,11 +286,11 @@ namespace Talrizo.RCM.ViewModels
         {
             if (e)
             {
-                SetProperty(ref isLoading, true);
+                SetProperty(ref isLoading, true, "IsLoading");
             }
             else
             {
-                SetProperty(ref isLoading, false);
+                SetProperty(ref isLoading, false, "IsLoading");
             }
         }
 

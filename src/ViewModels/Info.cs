@@ -314,9 +314,9 @@ namespace Talrizo.RCM.ViewModels
                 // Device values go straight into the backing fields, so the setters do not save
                 // them back to the device; SetProperty still notifies the view when a value
                 // changes.
-                SetProperty(ref _ratedRcLimitSelection, n.Value.RatedRcLimitSelection);
-                SetProperty(ref _frequencyRangeSelection, n.Value.FrequencyRangeSelection);
-                SetProperty(ref _integrationTimeSelection, n.Value.IntegrationTimeSelection);
+                SetProperty(ref _ratedRcLimitSelection, n.Value.RatedRcLimitSelection, "RatedRcLimitSelection");
+                SetProperty(ref _frequencyRangeSelection, n.Value.FrequencyRangeSelection, "FrequencyRangeSelection");
+                SetProperty(ref _integrationTimeSelection, n.Value.IntegrationTimeSelection, "IntegrationTimeSelection");
             });
 
             // Starts the request chain: the name reply handled in Rcm_CustomName asks for the
@@ -330,13 +330,13 @@ namespace Talrizo.RCM.ViewModels
         /// </summary>
         private void Rcm_CustomName(object sender, string e)
         {
-            SetProperty(ref _customName, e);
+            SetProperty(ref _customName, e, "CustomName");
             rcm.GetFirmwareVersion();
         }
 
         private void Rcm_FirmwareVersion(object sender, double e)
         {
-            SetProperty(ref _firmwareVersion, e);
+            SetProperty(ref _firmwareVersion, e, "FirmwareVersion");
         }
 
         /// <summary>
@@ -381,11 +381,11 @@ namespace Talrizo.RCM.ViewModels
         {
             if (e)
             {
-                SetProperty(ref isLoading, true);
+                SetProperty(ref isLoading, true, "IsLoading");
             }
             else
             {
-                SetProperty(ref isLoading, false);
+                SetProperty(ref isLoading, false, "IsLoading");
             }
         }
 
@@ -400,12 +400,12 @@ namespace Talrizo.RCM.ViewModels
         }
 
         /// <summary>
-        /// Messenger.Reset removes every recipient registered on this messenger, which ends the
-        /// status subscription made in the constructor.
+        /// Unregisters this page only, which ends the status subscription made in the
+        /// constructor; the pages of other devices share the messenger and keep theirs.
         /// </summary>
         public override void Dispose()
         {
-            Messenger.Reset();
+            Messenger.UnregisterAll(this);
         }
     }
 }

@@ -4,82 +4,19 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.Messaging;
 using RcmDevice;
-using Talrizo.RCM.Hardware;
-using Talrizo.RCM.Hardware.RCM;
 using Talrizo.RCM.Messages;
 using Talrizo.RCM.Models;
 using Xunit;
 
 namespace Talrizo.RCM.Tests
 {
-    /// <summary>
-    /// The device jobs on the stand-in, joined as ViewModels.MainWindow joins them: the handshake's
-    /// port handed to a new RCMCommunicator whose timers are started.
-    /// </summary>
-    public class DeviceTests : IDisposable
+    public class DeviceTests : ConnectedDevice
     {
-        private readonly RcmDeviceStandIn device = NewDevice();
-        private readonly CustomSerialPort port;
-        private readonly RCMCommunicator rcm;
-
-        public DeviceTests()
-        {
-            port = Handshake(device);
-            rcm = new RCMCommunicator(port);
-            rcm.StartTimers();
-        }
-
-        internal static RcmDeviceStandIn NewDevice() => new RcmDeviceStandIn
-        {
-            Name = "Workshop",
-            SerialNumber = 5555803123,
-            FirmwareVersion = 3.05,
-            RatedRcLimitIndex = 1,
-            FrequencyRangeIndex = 1,
-            FftMeasurementIndex = 1,
-            SupplyVoltage = 23.5,
-            Temperature = 31.2,
-            Amplitude = 40,
-            Frequency = 50,
-        };
-
-        internal static CustomSerialPort Handshake(RcmDeviceStandIn device)
-        {
-            var port = new CustomSerialPort(device.PortName);
-            var connected = new BlockingCollection<CustomSerialPort>();
-            port.Connected += connected.Add;
-            port.TryToCreateConnection();
-            Assert.Same(port, WaitFor(connected, p => true));
-            return port;
-        }
-
-        /// <summary>Takes what arrives until one item is accepted; fails after the timeout.</summary>
-        internal static T WaitFor<T>(BlockingCollection<T> arrived, Func<T, bool> accept, int seconds = 10)
-        {
-            var end = DateTime.Now.AddSeconds(seconds);
-            while (arrived.TryTake(out T item, TimeSpan.FromTicks(Math.Max(0, (end - DateTime.Now).Ticks))))
-            {
-                if (accept(item))
-                {
-                    return item;
-                }
-            }
-            throw new TimeoutException("nothing accepted arrived in " + seconds + " s");
-        }
-
         private BlockingCollection<StatusPackage> Statuses()
         {
             var statuses = new BlockingCollection<StatusPackage>();
             WeakReferenceMessenger.Default.Register<StatusPackageMessage, string>(this, port.GetPortName(), (r, m) => statuses.Add(m.Value));
             return statuses;
-        }
-
-        public void Dispose()
-        {
-            WeakReferenceMessenger.Default.UnregisterAll(this);
-            rcm.Dispose();
-            port.Cleanup();
-            device.Dispose();
         }
 
         [Fact]

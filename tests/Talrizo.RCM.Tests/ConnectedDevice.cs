@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Concurrent;
+using CommunityToolkit.Mvvm.Messaging;
+using RcmDevice;
+using Talrizo.RCM.Hardware;
+using Talrizo.RCM.Hardware.RCM;
+using Xunit;
+
+namespace Talrizo.RCM.Tests
+{
+    /// <summary>
+    /// A device stand-in joined as ViewModels.MainWindow joins a device: the handshake's port
+    /// handed to a new RCMCommunicator whose timers are started.
+    /// </summary>
+    public abstract class ConnectedDevice : IDisposable
+    {
+        protected readonly RcmDeviceStandIn device = new RcmDeviceStandIn
+        {
+            Name = "Workshop",
+            SerialNumber = 5555803123,
+            FirmwareVersion = 3.05,
+            RatedRcLimitIndex = 1,
+            FrequencyRangeIndex = 1,
+            FftMeasurementIndex = 1,
+            SupplyVoltage = 23.5,
+            Temperature = 31.2,
+            Amplitude = 40,
+            Frequency = 50,
+        };
+        protected readonly CustomSerialPort port;
+        protected readonly RCMCommunicator rcm;
+
+        protected ConnectedDevice()
+        {
+            port = new CustomSerialPort(device.PortName);
+            var connected = new BlockingCollection<CustomSerialPort>();
+            port.Connected += connected.Add;
+            port.TryToCreateConnection();
+            Assert.Same(port, WaitFor(connected, p => true));
+            rcm = new RCMCommunicator(port);
+            rcm.StartTimers();
+        }
+
+        /// <summary>Takes what arrives until one item is accepted; fails after the timeout.</summary>
+        protected static T WaitFor<T>(BlockingCollection<T> arrived, Func<T, bool> accept, int seconds = 10)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (arrived.TryTake(out T item, TimeSpan.FromTicks(Math.Max(0, (end - DateTime.Now).Ticks))))
+            {
+                if (accept(item))
+                {
+                    return item;
+                }
+            }
+            throw new TimeoutException("nothing accepted arrived in " + seconds + " s");
+        }
+
+        public void Dispose()
+        {
+            WeakReferenceMessenger.Default.UnregisterAll(this);
+            rcm.Dispose();
+            port.Cleanup();
+            device.Dispose();
+        }
+    }
+}
