@@ -151,9 +151,6 @@ namespace RcmDevice
                     }
                     Send(Frame(id, FftMeasurementIndex));
                     break;
-                case 20:
-                    Send(Frame(id, (int)Math.Round(SupplyVoltage * 1000)));
-                    break;
                 case 40 when save:
                     testCurrentUntil = DateTime.Now.AddMilliseconds(500);
                     Send(Frame(id, 0));
