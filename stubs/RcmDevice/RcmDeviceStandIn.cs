@@ -49,9 +49,12 @@ namespace RcmDevice
 
         public string PortName { get; }
 
+        /// <summary>When the stand-in last wrote to the port.</summary>
+        public DateTime LastSent { get; private set; }
+
         public RcmDeviceStandIn()
         {
-            master = posix_openpt(O_RDWR | O_NOCTTY);
+            master = posix_openpt(O_RDWR | O_NOCTTY | O_NONBLOCK);
             if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0)
             {
                 throw new InvalidOperationException("no pseudo-terminal: errno " + Marshal.GetLastWin32Error());
@@ -265,26 +268,35 @@ namespace RcmDevice
                     bytes[i] = (byte)sample;
                     bytes[i + 1] = (byte)(sample >> 8);
                 }
-                Send(bytes);
+                Send(bytes, true);
                 Thread.Sleep(5);
             }
         }
 
-        private void Send(byte[] bytes)
+        /// <summary>
+        /// Writes without blocking: while the port takes nothing it waits in steps of 50 ms, and
+        /// gives stream samples up once the stream has ended.
+        /// </summary>
+        private void Send(byte[] bytes, bool stream = false)
         {
             lock (writeLock)
             {
-                for (int at = 0; at < bytes.Length && !disposed;)
+                var pollFd = new PollFd { fd = master, events = POLLOUT };
+                for (int at = 0; at < bytes.Length && !disposed && (streaming || !stream);)
                 {
                     var rest = new byte[bytes.Length - at];
                     Array.Copy(bytes, at, rest, 0, rest.Length);
                     int written = (int)write(master, rest, rest.Length);
-                    if (written <= 0)
+                    if (written > 0)
                     {
-                        return;
+                        at += written;
                     }
-                    at += written;
+                    else
+                    {
+                        poll(ref pollFd, 1, 50);
+                    }
                 }
+                LastSent = DateTime.Now;
             }
         }
 
@@ -302,7 +314,9 @@ namespace RcmDevice
 
         private const int O_RDWR = 2;
         private const int O_NOCTTY = 0x100;
+        private const int O_NONBLOCK = 0x800;
         private const short POLLIN = 1;
+        private const short POLLOUT = 4;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct PollFd

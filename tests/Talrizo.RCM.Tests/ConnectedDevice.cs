@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 using RcmDevice;
 using Talrizo.RCM.Hardware;
@@ -59,6 +60,9 @@ namespace Talrizo.RCM.Tests
         {
             WeakReferenceMessenger.Default.UnregisterAll(this);
             rcm.Dispose();
+            // Closing the port while a reply is being read throws on the serial thread, so the
+            // replies to requests still in flight are let in first.
+            SpinWait.SpinUntil(() => DateTime.Now - device.LastSent > TimeSpan.FromMilliseconds(300), 5000);
             port.Cleanup();
             device.Dispose();
         }
