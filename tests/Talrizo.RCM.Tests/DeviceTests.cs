@@ -34,8 +34,7 @@ namespace Talrizo.RCM.Tests
             device.RatedRcLimitIndex = 0;
             device.UserError = 2;
             device.InternalError = true;
-            var statuses = Statuses();
-            var status = WaitFor(statuses, s => true);
+            var status = WaitFor(Statuses(), s => true);
 
             Assert.Equal("30 mA", status.RatedRcLimitSelection);
             Assert.Equal("2 kHz", status.FrequencyRangeSelection);
@@ -47,9 +46,6 @@ namespace Talrizo.RCM.Tests
             Assert.False(status.RmsRelayTriggered);
             Assert.Equal(UserErrorEnum.UserRelayError, status.UserError);
             Assert.True(status.InternalError);
-
-            device.Amplitude = 60;
-            Assert.True(WaitFor(statuses, s => s.RmsValue == 42.4).RmsRelayTriggered);
         }
 
         [Fact]

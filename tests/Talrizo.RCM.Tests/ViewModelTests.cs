@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Linq;
 using System.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 using OxyPlot.Axes;
