@@ -1,10 +1,13 @@
 /*
  * Stand-in for OxyPlot.Wpf's PngExporter (the package is not served): renders a plot model through
  * the served OxyPlot.SkiaSharp exporter and decodes the PNG into a WPF bitmap, as the clipboard
- * copies and PlotView need it.
+ * copies and PlotView need it. A line series' dash array of odd length is repeated once, as WPF
+ * draws it ({ 1 } as { 1, 1 }), since Skia refuses one.
  */
 using System.IO;
+using System.Linq;
 using System.Windows.Media.Imaging;
+using OxyPlot.Series;
 
 namespace OxyPlot.Wpf
 {
@@ -16,6 +19,10 @@ namespace OxyPlot.Wpf
 
         public BitmapSource ExportToBitmap(IPlotModel model)
         {
+            foreach (var series in ((PlotModel)model).Series.OfType<LineSeries>().Where(s => s.Dashes?.Length % 2 == 1))
+            {
+                series.Dashes = series.Dashes.Concat(series.Dashes).ToArray();
+            }
             using var stream = new MemoryStream();
             new SkiaSharp.PngExporter { Width = Width, Height = Height }.Export(model, stream);
             stream.Position = 0;
