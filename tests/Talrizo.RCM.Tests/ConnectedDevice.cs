@@ -61,8 +61,11 @@ namespace Talrizo.RCM.Tests
             WeakReferenceMessenger.Default.UnregisterAll(this);
             rcm.Dispose();
             // Closing the port while a reply is being read throws on the serial thread, so the
-            // replies to requests still in flight are let in first.
-            SpinWait.SpinUntil(() => DateTime.Now - device.LastSent > TimeSpan.FromMilliseconds(300), 5000);
+            // replies to requests still in flight are let in first. A capture handler that StopFFT
+            // raced to the last bytes waits for more, so one more reply is asked for and let in.
+            var asked = DateTime.Now;
+            rcm.GetFirmwareVersion();
+            SpinWait.SpinUntil(() => device.LastSent > asked && DateTime.Now - device.LastSent > TimeSpan.FromMilliseconds(300), 5000);
             port.Cleanup();
             device.Dispose();
         }
