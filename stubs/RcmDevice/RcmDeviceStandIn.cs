@@ -6,8 +6,8 @@
  * frequency. Saves change that state; save 40 runs a self-test; 54 streams the current as raw
  * samples until 55. The self-test's outcome follows the requests, not their timing: its current
  * flows for 500 ms and until a 62 has reported the relay, and the relay it trips answers every 62
- * asked after a 60 that reported the current, up to the first 60 answered with 0. Opening the
- * slave as a port needs modemlines.so preloaded (see the README).
+ * asked after a 60 that reported the current. Opening the slave as a port needs modemlines.so
+ * preloaded (see the README).
  */
 using System;
 using System.Collections.Generic;
@@ -32,8 +32,6 @@ namespace RcmDevice
         private volatile bool disposed;
         private volatile bool streaming;
         private DateTime testCurrentUntil = DateTime.MinValue;
-        /// <summary>From save 40 until a 60 is answered with 0.</summary>
-        private bool testRunning;
         /// <summary>From save 40 until a 62 is answered.</summary>
         private bool relayUnreported;
         /// <summary>60s answered with 1 whose 62 has not been answered yet.</summary>
@@ -165,7 +163,7 @@ namespace RcmDevice
                     break;
                 case 40 when save:
                     testCurrentUntil = DateTime.Now.AddMilliseconds(500);
-                    testRunning = relayUnreported = true;
+                    relayUnreported = true;
                     relayAsks = 0;
                     Send(Frame(id, 0));
                     break;
@@ -178,7 +176,6 @@ namespace RcmDevice
                     break;
                 case 60:
                     bool flows = TestCurrentFlows;
-                    testRunning &= flows;
                     relayAsks += flows ? 1 : 0;
                     Send(Frame(id, flows ? 1 : 0));
                     break;
@@ -186,7 +183,7 @@ namespace RcmDevice
                     Send(Frame(id, (int)Math.Round(FirmwareVersion * 100)));
                     break;
                 case 62:
-                    bool tripped = RelayTriggered || (!FaultyRelay && (testRunning || relayAsks > 0));
+                    bool tripped = RelayTriggered || (!FaultyRelay && relayAsks > 0);
                     relayUnreported = false;
                     relayAsks = Math.Max(0, relayAsks - 1);
                     Send(Frame(id, tripped ? 1 : 0));
