@@ -186,7 +186,7 @@ namespace Talrizo.RCM.Hardware.RCM
         private void SerialPort_DataReceived1(object sender, SerialDataReceivedEventArgs e)
         {
             int count = serialPort.serialPort.BytesToRead;
-            serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
+            count = serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
             fftBytesRead += count;
         }
 
@@ -200,7 +200,7 @@ namespace Talrizo.RCM.Hardware.RCM
             try
             {
                 int count = serialPort.serialPort.BytesToRead;
-                serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
+                count = serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
                 fftBytesRead += count;
             }
             catch (Exception)
