@@ -62,10 +62,12 @@ namespace Talrizo.RCM.Tests
             rcm.Dispose();
             // Closing the port while a reply is being read throws on the serial thread, so the
             // replies to requests still in flight are let in first. A capture handler that StopFFT
-            // raced to the last bytes waits for more, so one more reply is asked for and let in.
+            // raced to the last bytes waits for more, so one more reply is asked for and let in,
+            // and the frame handler is left to read all that is buffered.
             var asked = DateTime.Now;
             rcm.GetFirmwareVersion();
-            SpinWait.SpinUntil(() => device.LastSent > asked && DateTime.Now - device.LastSent > TimeSpan.FromMilliseconds(300), 5000);
+            SpinWait.SpinUntil(() => device.LastSent > asked && DateTime.Now - device.LastSent > TimeSpan.FromMilliseconds(300)
+                && port.serialPort.BytesToRead == 0, 5000);
             port.Cleanup();
             device.Dispose();
         }
