@@ -7,6 +7,11 @@ using Talrizo.RCM.Hardware;
 using Talrizo.RCM.Hardware.RCM;
 using Xunit;
 
+// Test classes run one after another: while another class computes a spectrum, a capture, a
+// handshake or a reply waits for the CPU and the thread pool, and the program's serial handlers,
+// which the port may start side by side, then race each other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Talrizo.RCM.Tests
 {
     /// <summary>
