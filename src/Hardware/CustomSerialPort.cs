@@ -30,6 +30,10 @@ namespace Talrizo.RCM.Hardware
         private string startingName;
         public SerialPort serialPort;
         public event Action<CustomSerialPort> Connected;
+        /// <summary>
+        /// Bytes of a reply still arriving, kept for the next received-data event.
+        /// </summary>
+        private readonly Queue<int> myByteQueue = new Queue<int>();
         public CustomSerialPort(string portName)
         {
             this.portName = portName;
@@ -137,8 +141,9 @@ namespace Talrizo.RCM.Hardware
         }
 
         /// <summary>
-        /// Reads every byte available at this moment as one frame, so it assumes a reply arrives
-        /// whole. Frames shorter than 11 bytes or not starting with "UX" are ignored.
+        /// Byte 2 of a frame is its length, so the bytes wait in myByteQueue until the reply is
+        /// whole, and all that is queued then is read as one frame. Frames shorter than 11 bytes or
+        /// not starting with "UX" are ignored.
         /// </summary>
         private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -146,14 +151,20 @@ namespace Talrizo.RCM.Hardware
             {
                 if (serialPort.IsOpen)
                 {
-                    Queue<int> myByteQueue = new Queue<int>();
-                    while (serialPort.IsOpen && serialPort.BytesToRead > 0)
+                    int[] barray;
+                    lock (myByteQueue)
                     {
-                        myByteQueue.Enqueue((byte)serialPort.ReadByte());
+                        while (serialPort.IsOpen && serialPort.BytesToRead > 0)
+                        {
+                            myByteQueue.Enqueue((byte)serialPort.ReadByte());
+                        }
+                        if (myByteQueue.Count < 3 || myByteQueue.Count < myByteQueue.ElementAt(2))
+                        {
+                            return;
+                        }
+                        barray = myByteQueue.ToArray();
+                        myByteQueue.Clear();
                     }
-
-
-                    int[] barray = myByteQueue.ToArray();
                     if (barray.Length >= 11 && ((char)barray[0] + "" + (char)barray[1]) == "UX")
                     {
 
@@ -165,11 +176,12 @@ namespace Talrizo.RCM.Hardware
 
                         if (barray[3] == 150)
                         {
-                            // Takes the 52 name bytes at indexes 5 to 56, cuts the text at the
-                            // last "EN" found in them and turns NUL characters into spaces;
-                            // without that marker the start name stays empty.
+                            // Takes the 52 name bytes at indexes 5 to 56, or as many of them as a
+                            // shorter frame holds, cuts the text at the last "EN" found in them
+                            // and turns NUL characters into spaces; without that marker the start
+                            // name stays empty.
                             string d = "";
-                            for (int i = 0; i < 52; i++)
+                            for (int i = 0; i < Math.Min(52, barray.Length - 5); i++)
                             {
                                 d += ((char)barray[5 + i]);
                             }

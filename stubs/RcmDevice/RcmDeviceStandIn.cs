@@ -3,15 +3,17 @@
  * pseudo-terminal whose slave path (PortName) the program opens as its serial port, and answers
  * each request frame from its own state: name, serial number, firmware version, settings, supply
  * voltage, temperature and a simulated residual current, a sine of settable amplitude and
- * frequency. Saves change that state; save 40 runs a self-test; 54 streams the current as raw
- * samples until 55. The self-test's outcome follows the requests, not their timing: its current
- * flows for 500 ms and until a 62 has reported the relay, and the relay it trips answers every 62
- * asked after a 60 that reported the current. Opening the slave as a port needs modemlines.so
- * preloaded (see the README).
+ * frequency. Saves change that state; save 40 runs a self-test; 54
+ * streams the current as raw samples until 55. The self-test's outcome follows the requests, not
+ * their timing: its current flows for 500 ms and until a 62 has reported the relay, and the relay it
+ * trips answers every 62 asked after a 60 that reported the current. Replies go out whole or, where
+ * a test asks, each split over two writes or two joined in one. Opening the slave as a port needs
+ * modemlines.so preloaded (see the README).
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -36,6 +38,7 @@ namespace RcmDevice
         private bool relayUnreported;
         /// <summary>60s answered with 1 whose 62 has not been answered yet.</summary>
         private int relayAsks;
+        private byte[] heldReply = new byte[0];
 
         public string Name { get; set; } = "";
         public long SerialNumber { get; set; }
@@ -53,6 +56,10 @@ namespace RcmDevice
         public bool InternalError { get; set; }
         /// <summary>A faulty relay never trips, not even in the self-test.</summary>
         public bool FaultyRelay { get; set; }
+        /// <summary>Each reply goes out in two writes, 100 ms apart, split in its middle.</summary>
+        public bool SplitReplies { get; set; }
+        /// <summary>Each reply is held back until the next one, and the two go out in one write.</summary>
+        public bool JoinReplies { get; set; }
 
         public string PortName { get; }
 
@@ -179,6 +186,9 @@ namespace RcmDevice
                     relayAsks += flows ? 1 : 0;
                     Send(Frame(id, flows ? 1 : 0));
                     break;
+                case 57 when save:
+                    Send(Frame(id, 0));
+                    break;
                 case 61:
                     Send(Frame(id, (int)Math.Round(FirmwareVersion * 100)));
                     break;
@@ -289,16 +299,32 @@ namespace RcmDevice
 
         /// <summary>
         /// Writes without blocking: while the port takes nothing it waits in steps of 50 ms, and
-        /// gives stream samples up once the stream has ended.
+        /// gives stream samples up once the stream has ended. A reply is held back, joined to the
+        /// one held before it or split, as JoinReplies and SplitReplies ask.
         /// </summary>
         private void Send(byte[] bytes, bool stream = false)
         {
             lock (writeLock)
             {
+                if (!stream)
+                {
+                    bool hold = JoinReplies && heldReply.Length == 0;
+                    bytes = heldReply.Concat(bytes).ToArray();
+                    heldReply = hold ? bytes : new byte[0];
+                    if (hold)
+                    {
+                        return;
+                    }
+                }
+                int split = SplitReplies && !stream ? bytes.Length / 2 : bytes.Length;
                 var pollFd = new PollFd { fd = master, events = POLLOUT };
                 for (int at = 0; at < bytes.Length && !disposed && (streaming || !stream);)
                 {
-                    var rest = new byte[bytes.Length - at];
+                    if (at == split)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    var rest = new byte[(at < split ? split : bytes.Length) - at];
                     Array.Copy(bytes, at, rest, 0, rest.Length);
                     int written = (int)write(master, rest, rest.Length);
                     if (written > 0)

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.Messaging;
 using RcmDevice;
+using Talrizo.RCM.Hardware;
 using Talrizo.RCM.Messages;
 using Talrizo.RCM.Models;
 using Xunit;
@@ -26,6 +27,16 @@ namespace Talrizo.RCM.Tests
             Assert.Equal("Workshop", port.GetStartName());
             Assert.Equal(5555803123, rcm.GetSerialNumber());
             Assert.Equal("Workshop", rcm.GetStartName());
+
+            // Replies that arrive in two parts are read whole.
+            using var splitting = new RcmDeviceStandIn { Name = "Line 2", SerialNumber = 5555803124, SplitReplies = true };
+            using var splitPort = new CustomSerialPort(splitting.PortName);
+            var connected = new BlockingCollection<CustomSerialPort>();
+            splitPort.Connected += connected.Add;
+            splitPort.TryToCreateConnection();
+            WaitFor(connected, p => true);
+            Assert.Equal("Line 2", splitPort.GetStartName());
+            Assert.Equal(5555803124, splitPort.GetSerialNumber());
         }
 
         [Fact]
@@ -64,10 +75,11 @@ namespace Talrizo.RCM.Tests
             var names = new BlockingCollection<string>();
             rcm.CustomName += (s, e) => names.Add(e);
 
-            rcm.SetCustomName("Line 2");
+            device.SplitReplies = true;
+            rcm.SetCustomName("Line 2, north hall, cabinet 14");
 
-            WaitFor(names, n => n == "Line 2");
-            Assert.Equal("Line 2", device.Name);
+            WaitFor(names, n => n == "Line 2, north hall, cabinet 14");
+            Assert.Equal("Line 2, north hall, cabinet 14", device.Name);
         }
 
         [Fact]
@@ -76,6 +88,28 @@ namespace Talrizo.RCM.Tests
             var versions = new BlockingCollection<double>();
             rcm.FirmwareVersion += (s, e) => versions.Add(e);
 
+            rcm.GetFirmwareVersion();
+
+            Assert.Equal(3.05, WaitFor(versions, v => true));
+
+            // Replies that arrive in one piece are each taken, with no status poll to bring a later
+            // event.
+            rcm.ChangeStatusPackageTimer(60);
+            device.JoinReplies = true;
+            rcm.GetFirmwareVersion();
+            rcm.GetFirmwareVersion();
+            Assert.Equal(3.05, WaitFor(versions, v => true));
+            Assert.Equal(3.05, WaitFor(versions, v => true));
+            device.JoinReplies = false;
+        }
+
+        [Fact]
+        public void SerialNumberSavesAreAnswered()
+        {
+            var versions = new BlockingCollection<double>();
+            rcm.FirmwareVersion += (s, e) => versions.Add(e);
+
+            rcm.SetSeriNumber();
             rcm.GetFirmwareVersion();
 
             Assert.Equal(3.05, WaitFor(versions, v => true));

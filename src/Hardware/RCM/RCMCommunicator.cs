@@ -72,6 +72,11 @@ namespace Talrizo.RCM.Hardware.RCM
 
         private int fftBytesRead = 0;
 
+        /// <summary>
+        /// Bytes received for the frame handler that no frame has taken yet.
+        /// </summary>
+        private readonly Queue<int> myByteQueue = new Queue<int>();
+
         public RCMCommunicator(CustomSerialPort serialPort)
         {
             this.serialPort = serialPort;
@@ -230,8 +235,9 @@ namespace Talrizo.RCM.Hardware.RCM
 
             FFtData?.Invoke(this, list);
             // Clears leftover bytes before the frame handler returns, so tail data from the
-            // capture is not parsed as replies.
+            // capture, and the part of a reply that the capture cut off, are not parsed as replies.
             serialPort.serialPort.DiscardInBuffer();
+            myByteQueue.Clear();
             serialPort.serialPort.DataReceived += SerialPort_DataReceived;
             fftEnabled = false;
             Loading?.Invoke(this, false);
@@ -348,20 +354,31 @@ namespace Talrizo.RCM.Hardware.RCM
         }
 
         /// <summary>
-        /// Treats everything buffered at this moment as one frame. A frame under 11 bytes or
-        /// without the "UX" header is dropped, and an unknown package id throws on the serial event
-        /// thread.
+        /// Byte 2 of a frame is its length: bytes wait in myByteQueue until their frame is whole,
+        /// and frames that arrived together are handled one after another. Bytes that do not start
+        /// with the "UX" header are dropped, all that is queued at once, and an unknown package id
+        /// throws on the serial event thread.
         /// </summary>
         private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-
-            Queue<int> myByteQueue = new Queue<int>();
-            while (serialPort.serialPort.IsOpen && serialPort.serialPort.BytesToRead > 0)
+            int[] barray;
+            lock (myByteQueue)
             {
-                myByteQueue.Enqueue((byte)serialPort.serialPort.ReadByte());
+                while (serialPort.serialPort.IsOpen && serialPort.serialPort.BytesToRead > 0)
+                {
+                    myByteQueue.Enqueue((byte)serialPort.serialPort.ReadByte());
+                }
+                if (myByteQueue.Count < 11)
+                {
+                    return;
+                }
+                int length = myByteQueue.ElementAt(0) == 'U' && myByteQueue.ElementAt(1) == 'X' ? Math.Max(11, myByteQueue.ElementAt(2)) : myByteQueue.Count;
+                if (myByteQueue.Count < length)
+                {
+                    return;
+                }
+                barray = Enumerable.Range(0, length).Select(i => myByteQueue.Dequeue()).ToArray();
             }
-
-            int[] barray = myByteQueue.ToArray();
 
             if (barray.Length < 11)
             {
@@ -412,6 +429,8 @@ namespace Talrizo.RCM.Hardware.RCM
                         break;
                     }
                 case 54:
+                case 55:
+                case 57:
                     {
                         break;
                     }
@@ -458,6 +477,8 @@ namespace Talrizo.RCM.Hardware.RCM
                         throw new NotImplementedException("Message handler not implemented");
                     }
             }
+            // Takes the next frame, if one came with this one.
+            SerialPort_DataReceived(sender, e);
         }
 
         private void HandleDutName(int[] data)
@@ -468,13 +489,13 @@ namespace Talrizo.RCM.Hardware.RCM
         private void HandleName(int[] barray)
         {
             string d = "";
-            for (int i = 0; i < 52; i++)
+            for (int i = 0; i < Math.Min(52, barray.Length - 5); i++)
             {
                 d += (char)barray[5 + i];
             }
-            // Cuts the 52 name bytes at the last "EN" in them and turns NULs into spaces. With no
-            // marker it trims the padding instead, so a name followed only by NULs comes back
-            // without them.
+            // Cuts the 52 name bytes, or as many as a shorter frame holds, at the last "EN" in them
+            // and turns NULs into spaces. With no marker it trims the padding instead, so a name
+            // followed only by NULs comes back without them.
             int EN = d.LastIndexOf("EN");
             if (EN >= 0)
             {
