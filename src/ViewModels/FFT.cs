@@ -351,8 +351,8 @@ namespace Talrizo.RCM.ViewModels
 
             var complexNumbers = GetFFTComplexNumbers(data, resFactor);
             // Keeps the first Count / 2 + 1 magnitudes and drops the mirrored upper half. Example:
-            // 166484 samples padded by 10 give 1664839 magnitudes, of which 832420 are kept,
-            // reaching about Fs / 2 ≈ 42121 Hz.
+            // 166484 samples padded by 10 give 1664840 magnitudes, of which 832421 are kept,
+            // reaching Fs / 2 = 42121 Hz.
             complexNumbers.RemoveRange(complexNumbers.Count / 2 + 1, complexNumbers.Count - (complexNumbers.Count / 2 + 1));
          
             // The list constructor copies the values, so the squaring below, which overwrites
@@ -488,9 +488,9 @@ namespace Talrizo.RCM.ViewModels
 
         /// <summary>
         /// Zero-pads the samples to resFactor times their length and transforms them with MathNet's
-        /// unscaled forward FFT. It returns the magnitudes of every bin after the first, Count ×
-        /// resFactor − 1 values in all. Each is divided by Count / 2 of the unpadded count, so a
-        /// sine of amplitude A gives about A at its bin whatever the padding.
+        /// unscaled forward FFT. It returns the magnitudes of every bin from DC on, Count × resFactor
+        /// values in all. Each is divided by Count / 2 of the unpadded count, so a sine of
+        /// amplitude A gives about A at its bin whatever the padding.
         /// </summary>
         private List<double> GetFFTComplexNumbers(List<int> input, int resFactor)
         {
@@ -510,7 +510,7 @@ namespace Talrizo.RCM.ViewModels
 
            var output = new List<double>();
 
-            for (var i = 1; i < arr.Length; i++)
+            for (var i = 0; i < arr.Length; i++)
             {
                 output.Add(Complex.Abs(arr[i] / (input.Count / 2)));
             }

@@ -3,7 +3,7 @@
  * pseudo-terminal whose slave path (PortName) the program opens as its serial port, and answers
  * each request frame from its own state: name, serial number, firmware version, settings, supply
  * voltage, temperature and a simulated residual current, a sine of settable amplitude and
- * frequency. Saves change that state; save 40 runs a self-test; 54
+ * frequency on a settable direct current. Saves change that state; save 40 runs a self-test; 54
  * streams the current as raw samples until 55. The self-test's outcome follows the requests, not
  * their timing: its current flows for 500 ms and until a 62 has reported the relay, and the relay it
  * trips answers every 62 asked after a 60 that reported the current. Replies go out whole or, where
@@ -52,6 +52,8 @@ namespace RcmDevice
         /// <summary>Peak value of the simulated residual current in mA.</summary>
         public double Amplitude { get; set; }
         public double Frequency { get; set; } = 50;
+        /// <summary>Direct current under the sine, in mA.</summary>
+        public double DirectCurrent { get; set; }
         public int UserError { get; set; }
         public bool InternalError { get; set; }
         /// <summary>A faulty relay never trips, not even in the self-test.</summary>
@@ -89,11 +91,12 @@ namespace RcmDevice
 
         private double SineRms => Amplitude / Math.Sqrt(2);
 
-        private double Rms => Math.Sqrt(SineRms * SineRms + TestCurrent * TestCurrent);
+        private double Rms => Math.Sqrt(DirectCurrent * DirectCurrent + SineRms * SineRms + TestCurrent * TestCurrent);
 
         /// <summary>
-        /// The relay filter passes the sine only inside the selected frequency range, and averages
-        /// over the integration time, so it still holds the test current that long after it ends.
+        /// The relay filter passes the direct current, the sine only inside the selected frequency
+        /// range, and averages over the integration time, so it still holds the test current that
+        /// long after it ends.
         /// </summary>
         private double RelayRms
         {
@@ -102,7 +105,7 @@ namespace RcmDevice
                 double sine = Frequency <= FrequencyRangesHertz[FrequencyRangeIndex] ? SineRms : 0;
                 bool held = DateTime.Now < testCurrentUntil.AddSeconds(IntegrationTimesSeconds[IntegrationTimeIndex]);
                 double test = held ? 1.5 * RatedLimit : 0;
-                return Math.Sqrt(sine * sine + test * test);
+                return Math.Sqrt(DirectCurrent * DirectCurrent + sine * sine + test * test);
             }
         }
 
@@ -288,7 +291,7 @@ namespace RcmDevice
                 var bytes = new byte[(due - sent) * 2];
                 for (int i = 0; sent < due; i += 2, sent++)
                 {
-                    short sample = (short)Math.Round(2 * Amplitude * Math.Sin(2 * Math.PI * Frequency * sent / SamplesPerSecond));
+                    short sample = (short)Math.Round(2 * (DirectCurrent + Amplitude * Math.Sin(2 * Math.PI * Frequency * sent / SamplesPerSecond)));
                     bytes[i] = (byte)sample;
                     bytes[i + 1] = (byte)(sample >> 8);
                 }

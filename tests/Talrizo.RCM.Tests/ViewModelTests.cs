@@ -50,6 +50,14 @@ namespace Talrizo.RCM.Tests
             Assert.Equal("TRMS: 28mA", fft.PlotModelSignal.Title);
             Assert.Equal(fft.Debug_data_points_recived, ((LineSeries)fft.PlotModelSignal.Series[0]).Points.Count);
             Assert.Equal(2 * 84242, fft.Debug_data_points_max);
+
+            // A direct current lies at 0 Hz.
+            device.Amplitude = 0;
+            device.DirectCurrent = 40;
+            fft.StartFFTCommand.Execute(null);
+            Assert.True(WaitFor(loading, l => true));
+            Assert.False(WaitFor(loading, l => true, 30));
+            Assert.Equal("Peak: 40mA / RMS: 40mA at 0Hz", fft.PlotModelFFT.Title);
         }
 
         [Fact]
