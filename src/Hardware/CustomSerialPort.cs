@@ -56,12 +56,22 @@ namespace Talrizo.RCM.Hardware
         }
 
         /// <summary>
-        /// Each call builds a fresh SerialPort, replaces the field and opens it at 115200 baud with
-        /// 8 data bits, no parity and one stop bit. Any exception during setup or the first send is
-        /// swallowed, so a failed attempt only shows as connected staying false.
+        /// Each call closes the port an earlier attempt left open, which would still hold the
+        /// device, then builds a fresh SerialPort, replaces the field and opens it at 115200 baud
+        /// with 8 data bits, no parity and one stop bit. Any exception while closing, during setup
+        /// or the first send is swallowed, so a failed attempt only shows as connected staying
+        /// false.
         /// </summary>
         public void TryToCreateConnection()
         {
+            try
+            {
+                serialPort?.Close();
+            }
+            catch (Exception)
+            {
+
+            }
             serialPort = new SerialPort();
             try
             {
