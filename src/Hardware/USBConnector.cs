@@ -35,6 +35,11 @@ namespace Talrizo.RCM.Hardware
         /// </summary>
         private int checkForFailedConnectionsCount = 0;
 
+        /// <summary>
+        /// Set by Cleanup; a tick that runs after it leaves the ports and the timer alone.
+        /// </summary>
+        private bool cleanedUp = false;
+
         public USBConnector()
         {
             timer.Elapsed += Timer_Elapsed;
@@ -52,16 +57,24 @@ namespace Talrizo.RCM.Hardware
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Stopping first keeps a slow WMI query or port operation from letting ticks overlap;
-            // the timer is started again at the end.
-            timer.Stop();
-            List<string> portNames = GetAwailbalePortNames();
-            CheckForNewHardware(portNames);
-            CheckForHardwareDC(portNames);
-            CheckForFailedConnections();
-            if (!timer.Enabled)
+            // The lock keeps Cleanup from changing the port list while a tick works on it.
+            lock (SerialPorts)
             {
-                timer.Start();
+                if (cleanedUp)
+                {
+                    return;
+                }
+                // Stopping first keeps a slow WMI query or port operation from letting ticks
+                // overlap; the timer is started again at the end.
+                timer.Stop();
+                List<string> portNames = GetAwailbalePortNames();
+                CheckForNewHardware(portNames);
+                CheckForHardwareDC(portNames);
+                CheckForFailedConnections();
+                if (!timer.Enabled)
+                {
+                    timer.Start();
+                }
             }
         }
 
@@ -72,8 +85,8 @@ namespace Talrizo.RCM.Hardware
             {
                 try
                 {
-                    // A failed WMI query returns an empty list, so in that case every tracked port
-                    // is treated as removed.
+                    // A failed WMI query returns the tracked ports, so none of them is treated as
+                    // removed.
                     if (!portNames.Contains(SerialPorts[i].GetPortName()))
                     {
                         SerialPortRemoved?.Invoke(this, SerialPorts[i].GetPortName());
@@ -155,7 +168,8 @@ namespace Talrizo.RCM.Hardware
             catch (ManagementException)
             {
                 // other processes, and wmi providers can occasionally throw,
-                // even when trying to finish (device removed etc)
+                // even when trying to finish (device removed etc); the tracked ports are kept
+                list = SerialPorts.ConvertAll(x => x.GetPortName());
             }
             
             return list;
@@ -164,12 +178,16 @@ namespace Talrizo.RCM.Hardware
 
         public void Cleanup()
         {
-            timer.Stop();
-            foreach (CustomSerialPort s in SerialPorts)
+            lock (SerialPorts)
             {
-                s.Dispose();
+                cleanedUp = true;
+                timer.Stop();
+                foreach (CustomSerialPort s in SerialPorts)
+                {
+                    s.Dispose();
+                }
+                SerialPorts.Clear();
             }
-            SerialPorts.Clear();
         }
 
     }
