@@ -429,7 +429,12 @@ public class DataLogging : ViewModelBase
             SetProperty(ref isLoading, false, "IsLoading");
     }
 
+    /// <summary>
+    /// Ends the status subscription and detaches the Loading handler made in the constructor.
+    /// </summary>
     public override void Dispose()
     {
+        Messenger.UnregisterAll(this);
+        rcm.Loading -= Rcm_FFtLive;
     }
 }

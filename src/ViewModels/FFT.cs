@@ -634,11 +634,14 @@ namespace Talrizo.RCM.ViewModels
         }
 
         /// <summary>
-        /// Detaches the data handler so later captures no longer update these plot models.
+        /// Detaches the handlers attached in the constructor, so later captures and reports no
+        /// longer update this page.
         /// </summary>
         public override void Dispose()
         {
             rcm.FFtData -= Rcm_FFtData;
+            rcm.Loading -= Rcm_FFtLive;
+            rcm.FftMeasurementSelection -= Rcm_FftMeasurementSelection;
         }
     }
 }

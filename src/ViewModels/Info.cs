@@ -401,11 +401,16 @@ namespace Talrizo.RCM.ViewModels
 
         /// <summary>
         /// Unregisters this page only, which ends the status subscription made in the
-        /// constructor; the pages of other devices share the messenger and keep theirs.
+        /// constructor; the pages of other devices share the messenger and keep theirs. The
+        /// communicator's events are detached as well.
         /// </summary>
         public override void Dispose()
         {
             Messenger.UnregisterAll(this);
+            rcm.Loading -= Rcm_FFtLive;
+            rcm.Test -= Rcm_Test;
+            rcm.CustomName -= Rcm_CustomName;
+            rcm.FirmwareVersion -= Rcm_FirmwareVersion;
         }
     }
 }
