@@ -28,7 +28,10 @@ namespace Talrizo.RCM.Themes.StyleableWindow
             {
                 if (windowInstance.WindowState == WindowState.Maximized)
                 {
+                    // Gives back the resizing and the height that maximizing took.
                     windowInstance.WindowState = WindowState.Normal;
+                    windowInstance.ResizeMode = ResizeMode.CanResize;
+                    windowInstance.MaxHeight = double.PositiveInfinity;
                 }
                 else
                 {
