@@ -186,13 +186,17 @@ namespace Talrizo.RCM.Hardware.RCM
 
         /// <summary>
         /// Appends whatever is buffered at offset fftBytesRead, so bytes accumulate across events
-        /// in arrival order.
+        /// in arrival order; the lock keeps StopFFT and overlapping events from reading at the same
+        /// offset.
         /// </summary>
         private void SerialPort_DataReceived1(object sender, SerialDataReceivedEventArgs e)
         {
-            int count = serialPort.serialPort.BytesToRead;
-            count = serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
-            fftBytesRead += count;
+            lock (fftDataByteArray)
+            {
+                int count = serialPort.serialPort.BytesToRead;
+                count = serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
+                fftBytesRead += count;
+            }
         }
 
         public void StopFFT(object sender, ElapsedEventArgs e)
@@ -204,9 +208,12 @@ namespace Talrizo.RCM.Hardware.RCM
             serialPort.serialPort.DataReceived -= SerialPort_DataReceived1;
             try
             {
-                int count = serialPort.serialPort.BytesToRead;
-                count = serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
-                fftBytesRead += count;
+                lock (fftDataByteArray)
+                {
+                    int count = serialPort.serialPort.BytesToRead;
+                    count = serialPort.serialPort.Read(fftDataByteArray, fftBytesRead, count);
+                    fftBytesRead += count;
+                }
             }
             catch (Exception)
             {
@@ -219,7 +226,7 @@ namespace Talrizo.RCM.Hardware.RCM
             // 65534 / 2 = 32767, minus 32768 = -1; low 0x00 and high 0x01 give 256 / 2 = 128.
             for (int i = 0; i < fftBytesRead; i += 2)
             {
-                if (fftDataByteArray.Count() > i + 1)
+                if (fftBytesRead > i + 1)
                 {
                     if (fftDataByteArray[i + 1] > 127)
                     {
