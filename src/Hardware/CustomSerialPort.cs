@@ -31,7 +31,8 @@ namespace Talrizo.RCM.Hardware
         public SerialPort serialPort;
         public event Action<CustomSerialPort> Connected;
         /// <summary>
-        /// Bytes of a reply still arriving, kept for the next received-data event.
+        /// Bytes of a reply still arriving, kept for the next received-data event; events that
+        /// overlap take turns on it.
         /// </summary>
         private readonly Queue<int> myByteQueue = new Queue<int>();
         public CustomSerialPort(string portName)

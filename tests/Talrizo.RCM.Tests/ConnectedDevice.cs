@@ -39,12 +39,18 @@ namespace Talrizo.RCM.Tests
         protected ConnectedDevice()
         {
             port = new CustomSerialPort(device.PortName);
+            Connect(port);
+            rcm = new RCMCommunicator(port);
+            rcm.StartTimers();
+        }
+
+        /// <summary>Runs the handshake on the port; fails if it does not finish in time.</summary>
+        protected static void Connect(CustomSerialPort port)
+        {
             var connected = new BlockingCollection<CustomSerialPort>();
             port.Connected += connected.Add;
             port.TryToCreateConnection();
             Assert.Same(port, WaitFor(connected, p => true));
-            rcm = new RCMCommunicator(port);
-            rcm.StartTimers();
         }
 
         /// <summary>Takes what arrives until one item is accepted; fails after the timeout.</summary>

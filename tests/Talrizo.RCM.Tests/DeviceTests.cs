@@ -31,10 +31,7 @@ namespace Talrizo.RCM.Tests
             // Replies that arrive in two parts are read whole.
             using var splitting = new RcmDeviceStandIn { Name = "Line 2", SerialNumber = 5555803124, SplitReplies = true };
             using var splitPort = new CustomSerialPort(splitting.PortName);
-            var connected = new BlockingCollection<CustomSerialPort>();
-            splitPort.Connected += connected.Add;
-            splitPort.TryToCreateConnection();
-            WaitFor(connected, p => true);
+            Connect(splitPort);
             Assert.Equal("Line 2", splitPort.GetStartName());
             Assert.Equal(5555803124, splitPort.GetSerialNumber());
         }

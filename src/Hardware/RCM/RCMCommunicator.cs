@@ -73,7 +73,8 @@ namespace Talrizo.RCM.Hardware.RCM
         private int fftBytesRead = 0;
 
         /// <summary>
-        /// Bytes received for the frame handler that no frame has taken yet.
+        /// Bytes received for the frame handler that no frame has taken yet; events that overlap
+        /// take turns on it.
         /// </summary>
         private readonly Queue<int> myByteQueue = new Queue<int>();
 
