@@ -46,7 +46,7 @@ namespace Talrizo.RCM.Hardware
             timer.Interval = 100;
             // Scans once right away, before StartTimer is called, so ports already plugged in
             // begin their handshake at construction.
-            CheckForNewHardware(GetAwailbalePortNames());
+            CheckForNewHardware(GetAvailablePortNames());
             
         }
 
@@ -67,7 +67,7 @@ namespace Talrizo.RCM.Hardware
                 // Stopping first keeps a slow WMI query or port operation from letting ticks
                 // overlap; the timer is started again at the end.
                 timer.Stop();
-                List<string> portNames = GetAwailbalePortNames();
+                List<string> portNames = GetAvailablePortNames();
                 CheckForNewHardware(portNames);
                 CheckForHardwareDC(portNames);
                 CheckForFailedConnections();
@@ -152,7 +152,7 @@ namespace Talrizo.RCM.Hardware
         /// Retrieves the name of every available serial port of the device.
         /// </summary>
         /// <returns>The list of port names.</returns>
-        private List<string> GetAwailbalePortNames()
+        private List<string> GetAvailablePortNames()
         {
             List<string> list = new List<string>();
             try
