@@ -34,7 +34,7 @@ namespace Talrizo.RCM.Hardware
         /// Bytes of a reply still arriving, kept for the next received-data event; events that
         /// overlap take turns on it.
         /// </summary>
-        private readonly Queue<int> myByteQueue = new Queue<int>();
+        private readonly Queue<int> receivedBytes = new Queue<int>();
         public CustomSerialPort(string portName)
         {
             this.portName = portName;
@@ -152,7 +152,7 @@ namespace Talrizo.RCM.Hardware
         }
 
         /// <summary>
-        /// Byte 2 of a frame is its length, so the bytes wait in myByteQueue until the reply is
+        /// Byte 2 of a frame is its length, so the bytes wait in receivedBytes until the reply is
         /// whole, and all that is queued then is read as one frame. Frames shorter than 11 bytes or
         /// not starting with "UX" are ignored.
         /// </summary>
@@ -163,18 +163,18 @@ namespace Talrizo.RCM.Hardware
                 if (serialPort.IsOpen)
                 {
                     int[] barray;
-                    lock (myByteQueue)
+                    lock (receivedBytes)
                     {
                         while (serialPort.IsOpen && serialPort.BytesToRead > 0)
                         {
-                            myByteQueue.Enqueue((byte)serialPort.ReadByte());
+                            receivedBytes.Enqueue((byte)serialPort.ReadByte());
                         }
-                        if (myByteQueue.Count < 3 || myByteQueue.Count < myByteQueue.ElementAt(2))
+                        if (receivedBytes.Count < 3 || receivedBytes.Count < receivedBytes.ElementAt(2))
                         {
                             return;
                         }
-                        barray = myByteQueue.ToArray();
-                        myByteQueue.Clear();
+                        barray = receivedBytes.ToArray();
+                        receivedBytes.Clear();
                     }
                     if (barray.Length >= 11 && ((char)barray[0] + "" + (char)barray[1]) == "UX")
                     {
@@ -191,43 +191,43 @@ namespace Talrizo.RCM.Hardware
                             // shorter frame holds, cuts the text at the last "EN" found in them
                             // and turns NUL characters into spaces; without that marker the start
                             // name stays empty.
-                            string d = "";
+                            string name = "";
                             for (int i = 0; i < Math.Min(52, barray.Length - 5); i++)
                             {
-                                d += ((char)barray[5 + i]);
+                                name += ((char)barray[5 + i]);
                             }
-                            int EN = d.LastIndexOf("EN");
-                            if (EN >= 0)
+                            int end = name.LastIndexOf("EN");
+                            if (end >= 0)
                             {
-                                startingName = d.Remove(EN).Replace('\0', ' ');
+                                startingName = name.Remove(end).Replace('\0', ' ');
                             } else
                             {
                                 startingName = "";
                             }
                             
-                            byte[] data2 = { 0x55, 0x58, 0x0B, 0x3F, 0x00, 0x00, 0x00, 0x00, 0x01, 0x00, 0x00 };
-                            SendData(data2, 0, data2.Count());
+                            byte[] request = { 0x55, 0x58, 0x0B, 0x3F, 0x00, 0x00, 0x00, 0x00, 0x01, 0x00, 0x00 };
+                            SendData(request, 0, request.Count());
                         }
                         else
                         if (barray[3] == 63)
                         {
                             serialNumber = DataTolong(data);
-                            byte[] data2 = { 0x55, 0x58, 0x0B, 0x40, 0x00, 0x00, 0x00, 0x00, 0x01, 0x45, 0x4E };
-                            SendData(data2, 0, data2.Length);
+                            byte[] request = { 0x55, 0x58, 0x0B, 0x40, 0x00, 0x00, 0x00, 0x00, 0x01, 0x45, 0x4E };
+                            SendData(request, 0, request.Length);
                         }
                         else
                         if (barray[3] == 64)
                         {
-                            long serialNumberlow = DataTolong(data);
+                            long serialNumberHigh = DataTolong(data);
                             // Example: a 63 reply of 5 and a 64 reply of 1 give 5 + 1 × 4294967296
                             // = 4294967301.
-                            serialNumber += serialNumberlow * (long)Math.Pow(2, 32);
+                            serialNumber += serialNumberHigh * (long)Math.Pow(2, 32);
 
                             connected = true;
                             // RCMCommunicator attaches its own handler to this same SerialPort, so
                             // detaching here keeps two handlers from splitting its replies between
                             // them.
-                            RemoveEventListner();
+                            RemoveEventListener();
                             Connected?.Invoke(this);
                         }
                     }
@@ -250,7 +250,7 @@ namespace Talrizo.RCM.Hardware
             return number;
         }
 
-        private void RemoveEventListner()
+        private void RemoveEventListener()
         {
             serialPort.DataReceived -= SerialPort_DataReceived;
         }
@@ -261,7 +261,7 @@ namespace Talrizo.RCM.Hardware
         /// </summary>
         public void Cleanup()
         {
-            RemoveEventListner();
+            RemoveEventListener();
             Connected = null;
 
 
