@@ -76,7 +76,7 @@ namespace Talrizo.RCM.Models
             }
         }
 
-        public static string FftMeasurmentIndexToValue(int input)
+        public static string FftMeasurementIndexToValue(int input)
         {
             switch (input)
             {
@@ -106,7 +106,7 @@ namespace Talrizo.RCM.Models
         /// The fallback above works in one direction only: just these three exact strings map back,
         /// and anything else throws.
         /// </summary>
-        public static int FftMeasurmentValueToIndex(string input)
+        public static int FftMeasurementValueToIndex(string input)
         {
             switch (input)
             {

@@ -137,10 +137,10 @@ namespace Talrizo.RCM.ViewModels
             set
             {
                 // Every assignment, even of the current value, is sent to the device through
-                // SaveFftMeasurmentSelection before the bound value is updated; values reported by
+                // SaveFftMeasurementSelection before the bound value is updated; values reported by
                 // the device go through Rcm_FftMeasurementSelection instead, so they are not sent
                 // back.
-                rcm.SaveFftMeasurmentSelection(value);
+                rcm.SaveFftMeasurementSelection(value);
                 SetProperty(ref _fftMeasurementSelection, value);
             }
         }
@@ -172,7 +172,7 @@ namespace Talrizo.RCM.ViewModels
             // otherwise 10 s is used.
             FftTimeSelection = "2 sec";
 
-            // Handlers are attached before the GetFftMeasurmentSelection request at the end of the
+            // Handlers are attached before the GetFftMeasurementSelection request at the end of the
             // constructor, so a selection the communicator reports through FftMeasurementSelection
             // is not missed.
             rcm.Loading += Rcm_FFtLive;
@@ -266,7 +266,7 @@ namespace Talrizo.RCM.ViewModels
             FFT_TRMS_DC_to_20kHz = "-";
             FFT_TRMS_DC_to_100kHz = "-";
             ChangeAxisButtonText = "Linear x axis";
-            rcm.GetFftMeasurmentSelection();
+            rcm.GetFftMeasurementSelection();
         }
 
         /// <summary>

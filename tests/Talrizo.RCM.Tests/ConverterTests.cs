@@ -20,7 +20,7 @@ namespace Talrizo.RCM.Tests
             for (int i = 0; i < 3; i++)
             {
                 Assert.Equal(i, RCMCommunicatorConverter.IntegrationTimeValueToIndex(RCMCommunicatorConverter.IntegrationTimeIndexToValue(i)));
-                Assert.Equal(i, RCMCommunicatorConverter.FftMeasurmentValueToIndex(RCMCommunicatorConverter.FftMeasurmentIndexToValue(i)));
+                Assert.Equal(i, RCMCommunicatorConverter.FftMeasurementValueToIndex(RCMCommunicatorConverter.FftMeasurementIndexToValue(i)));
             }
             Assert.Equal("20 kHz", RCMCommunicatorConverter.FrequencyRangeIndexToValue(2));
             Assert.Equal("1000 mA", RCMCommunicatorConverter.RatedRcLimitIndexToValue(4));
@@ -44,8 +44,8 @@ namespace Talrizo.RCM.Tests
         [Fact]
         public void UnknownFftMeasurementIndexFallsBackButUnknownTextThrows()
         {
-            Assert.Equal("Analog Full BW", RCMCommunicatorConverter.FftMeasurmentIndexToValue(7));
-            Assert.Throws<NotImplementedException>(() => RCMCommunicatorConverter.FftMeasurmentValueToIndex("Relay filtered"));
+            Assert.Equal("Analog Full BW", RCMCommunicatorConverter.FftMeasurementIndexToValue(7));
+            Assert.Throws<NotImplementedException>(() => RCMCommunicatorConverter.FftMeasurementValueToIndex("Relay filtered"));
         }
     }
 }

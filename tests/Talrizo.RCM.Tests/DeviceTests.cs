@@ -149,11 +149,11 @@ namespace Talrizo.RCM.Tests
             var selections = new BlockingCollection<string>();
             rcm.FftMeasurementSelection += (s, e) => selections.Add(e);
 
-            rcm.GetFftMeasurmentSelection();
+            rcm.GetFftMeasurementSelection();
             Assert.Equal("Analog w. selected frequency range", WaitFor(selections, s => true));
 
-            rcm.SaveFftMeasurmentSelection("Relay Filtered");
-            rcm.GetFftMeasurmentSelection();
+            rcm.SaveFftMeasurementSelection("Relay Filtered");
+            rcm.GetFftMeasurementSelection();
             WaitFor(selections, s => s == "Relay Filtered");
             Assert.Equal(2, device.FftMeasurementIndex);
         }

@@ -309,14 +309,14 @@ namespace Talrizo.RCM.Hardware.RCM
             SavePackage(3, (byte)index);
         }
 
-        public void SaveFftMeasurmentSelection(string selection)
+        public void SaveFftMeasurementSelection(string selection)
 
         {
-            int index = RCMCommunicatorConverter.FftMeasurmentValueToIndex(selection);
+            int index = RCMCommunicatorConverter.FftMeasurementValueToIndex(selection);
             SavePackage(13, (byte)index);
         }
 
-        public void GetFftMeasurmentSelection()
+        public void GetFftMeasurementSelection()
         {
             RequestPackage(13);
         }
@@ -420,7 +420,7 @@ namespace Talrizo.RCM.Hardware.RCM
                     }
                 case 13:
                     {
-                        HandleFftMeasurmentSelection(data);
+                        HandleFftMeasurementSelection(data);
                         break;
                     }
                 case 20:
@@ -588,10 +588,10 @@ namespace Talrizo.RCM.Hardware.RCM
             string value = RCMCommunicatorConverter.FrequencyRangeIndexToValue(val);
         }
 
-        private void HandleFftMeasurmentSelection(int[] data)
+        private void HandleFftMeasurementSelection(int[] data)
         {
             int val = data[3];
-            string value = RCMCommunicatorConverter.FftMeasurmentIndexToValue(val);
+            string value = RCMCommunicatorConverter.FftMeasurementIndexToValue(val);
             FftMeasurementSelection?.Invoke(this, value);
         }
 
