@@ -106,7 +106,7 @@ namespace Talrizo.RCM.Tests
             var versions = new BlockingCollection<double>();
             rcm.FirmwareVersion += (s, e) => versions.Add(e);
 
-            rcm.SetSeriNumber();
+            rcm.SetSerialNumber();
             rcm.GetFirmwareVersion();
 
             Assert.Equal(3.05, WaitFor(versions, v => true));

@@ -68,7 +68,7 @@ namespace Talrizo.RCM.Hardware.RCM
         /// Reset by StartTest and set from the package 62 reply; its value when the test ends is
         /// what the Test event reports.
         /// </summary>
-        private bool relayTrigered = false;
+        private bool relayTriggered = false;
 
         private int fftBytesRead = 0;
 
@@ -76,7 +76,7 @@ namespace Talrizo.RCM.Hardware.RCM
         /// Bytes received for the frame handler that no frame has taken yet; events that overlap
         /// take turns on it.
         /// </summary>
-        private readonly Queue<int> myByteQueue = new Queue<int>();
+        private readonly Queue<int> receivedBytes = new Queue<int>();
 
         public RCMCommunicator(CustomSerialPort serialPort)
         {
@@ -152,7 +152,7 @@ namespace Talrizo.RCM.Hardware.RCM
         public void StartTest()
         {
             Loading?.Invoke(this, true);
-            relayTrigered = false;
+            relayTriggered = false;
             SavePackage(40);
             testTimer.Start();
         }
@@ -176,7 +176,7 @@ namespace Talrizo.RCM.Hardware.RCM
             serialPort.serialPort.DiscardOutBuffer();
             Thread.Sleep(100);
             serialPort.serialPort.DiscardInBuffer();
-            serialPort.serialPort.DataReceived += SerialPort_DataReceived1;
+            serialPort.serialPort.DataReceived += SerialPort_CaptureDataReceived;
             fftBytesRead = 0;
             // Capture length in seconds; when the timer fires, StopFFT ends the capture.
             fftTimer.Interval = timeInSeconds * 1000;
@@ -190,7 +190,7 @@ namespace Talrizo.RCM.Hardware.RCM
         /// in arrival order; the lock keeps StopFFT and overlapping events from reading at the same
         /// offset.
         /// </summary>
-        private void SerialPort_DataReceived1(object sender, SerialDataReceivedEventArgs e)
+        private void SerialPort_CaptureDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             lock (fftDataByteArray)
             {
@@ -206,7 +206,7 @@ namespace Talrizo.RCM.Hardware.RCM
             // fftEnabled is still true at this point, which is why RequestPackage lets id 55
             // through.
             RequestPackage(55);
-            serialPort.serialPort.DataReceived -= SerialPort_DataReceived1;
+            serialPort.serialPort.DataReceived -= SerialPort_CaptureDataReceived;
             try
             {
                 lock (fftDataByteArray)
@@ -245,13 +245,13 @@ namespace Talrizo.RCM.Hardware.RCM
             // Clears leftover bytes before the frame handler returns, so tail data from the
             // capture, and the part of a reply that the capture cut off, are not parsed as replies.
             serialPort.serialPort.DiscardInBuffer();
-            myByteQueue.Clear();
+            receivedBytes.Clear();
             serialPort.serialPort.DataReceived += SerialPort_DataReceived;
             fftEnabled = false;
             Loading?.Invoke(this, false);
         }
 
-        public void SetSeriNumber()
+        public void SetSerialNumber()
         {
             // BitConverter.GetBytes returns the least significant byte first on little-endian
             // machines. Passing number[0] as val1 puts it in frame byte 8, so the value lands in
@@ -362,7 +362,7 @@ namespace Talrizo.RCM.Hardware.RCM
         }
 
         /// <summary>
-        /// Byte 2 of a frame is its length: bytes wait in myByteQueue until their frame is whole,
+        /// Byte 2 of a frame is its length: bytes wait in receivedBytes until their frame is whole,
         /// and frames that arrived together are handled one after another. Bytes that do not start
         /// with the "UX" header are dropped, all that is queued at once, and an unknown package id
         /// throws on the serial event thread.
@@ -370,22 +370,22 @@ namespace Talrizo.RCM.Hardware.RCM
         private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             int[] barray;
-            lock (myByteQueue)
+            lock (receivedBytes)
             {
                 while (serialPort.serialPort.IsOpen && serialPort.serialPort.BytesToRead > 0)
                 {
-                    myByteQueue.Enqueue((byte)serialPort.serialPort.ReadByte());
+                    receivedBytes.Enqueue((byte)serialPort.serialPort.ReadByte());
                 }
-                if (myByteQueue.Count < 11)
+                if (receivedBytes.Count < 11)
                 {
                     return;
                 }
-                int length = myByteQueue.ElementAt(0) == 'U' && myByteQueue.ElementAt(1) == 'X' ? Math.Max(11, myByteQueue.ElementAt(2)) : myByteQueue.Count;
-                if (myByteQueue.Count < length)
+                int length = receivedBytes.ElementAt(0) == 'U' && receivedBytes.ElementAt(1) == 'X' ? Math.Max(11, receivedBytes.ElementAt(2)) : receivedBytes.Count;
+                if (receivedBytes.Count < length)
                 {
                     return;
                 }
-                barray = Enumerable.Range(0, length).Select(i => myByteQueue.Dequeue()).ToArray();
+                barray = Enumerable.Range(0, length).Select(i => receivedBytes.Dequeue()).ToArray();
             }
 
             if (barray.Length < 11)
@@ -496,24 +496,24 @@ namespace Talrizo.RCM.Hardware.RCM
 
         private void HandleName(int[] barray)
         {
-            string d = "";
+            string name = "";
             for (int i = 0; i < Math.Min(52, barray.Length - 5); i++)
             {
-                d += (char)barray[5 + i];
+                name += (char)barray[5 + i];
             }
             // Cuts the 52 name bytes, or as many as a shorter frame holds, at the last "EN" in them
             // and turns NULs into spaces. With no marker it trims the padding instead, so a name
             // followed only by NULs comes back without them.
-            int EN = d.LastIndexOf("EN");
-            if (EN >= 0)
+            int end = name.LastIndexOf("EN");
+            if (end >= 0)
             {
-                d = d.Remove(EN).Replace('\0', ' ');
+                name = name.Remove(end).Replace('\0', ' ');
             } 
             else
             {
-                d = d.Replace('\0', ' ').Trim();
+                name = name.Replace('\0', ' ').Trim();
             }
-            CustomName?.Invoke(this, d);
+            CustomName?.Invoke(this, name);
         }
 
         private void HandleStatusPackage(int[] data)
@@ -531,7 +531,7 @@ namespace Talrizo.RCM.Hardware.RCM
                 RmsValue = (data[12] * 256 + data[13]) / 10.0,
                 RmsRelayValue = (data[14] * 256 + data[15]) / 10.0,
                 RmsRelayTriggered = RCMCommunicatorConverter.RelayRmsFilterValue(data[16]),
-                UserError = (Talrizo.RCM.Models.UserErrorEnum)(data[17]),
+                UserError = (UserErrorEnum)data[17],
                 InternalError = Convert.ToBoolean(data[18]),
             };
             // The port name is the messenger token, so only recipients registered for this port
@@ -544,7 +544,7 @@ namespace Talrizo.RCM.Hardware.RCM
 
         private void HandleRelayTriggered(int[] data)
         {
-            relayTrigered = RCMCommunicatorConverter.RelayRmsFilterValue(data[3]);
+            relayTriggered = RCMCommunicatorConverter.RelayRmsFilterValue(data[3]);
             
         }
 
@@ -554,7 +554,7 @@ namespace Talrizo.RCM.Hardware.RCM
             {
                 testTimer.Stop();
                 Loading?.Invoke(this, false);
-                Test?.Invoke(this, relayTrigered);
+                Test?.Invoke(this, relayTriggered);
             }
             else
             {
@@ -584,14 +584,12 @@ namespace Talrizo.RCM.Hardware.RCM
 
         private void HandleFrequencyRangeSelection(int[] data)
         {
-            int val = data[3];
-            string value = RCMCommunicatorConverter.FrequencyRangeIndexToValue(val);
+            RCMCommunicatorConverter.FrequencyRangeIndexToValue(data[3]);
         }
 
         private void HandleFftMeasurementSelection(int[] data)
         {
-            int val = data[3];
-            string value = RCMCommunicatorConverter.FftMeasurementIndexToValue(val);
+            string value = RCMCommunicatorConverter.FftMeasurementIndexToValue(data[3]);
             FftMeasurementSelection?.Invoke(this, value);
         }
 
@@ -621,12 +619,7 @@ namespace Talrizo.RCM.Hardware.RCM
 
         private byte[] NumberToData(long number)
         {
-
-            byte[] data = BitConverter.GetBytes(number);
-
-            return data;
-
-
+            return BitConverter.GetBytes(number);
         }
 
         public void Dispose()
