@@ -94,10 +94,9 @@ namespace Talrizo.RCM.ViewModels
 
         public override void Dispose()
         {
-            // The cast holds because every tab added here is a MainInner.
-            foreach (var variable in TabItems)
+            foreach (var tab in TabItems)
             {
-                ((MainInner)variable).Dispose();
+                tab.Dispose();
             }
 
             usbConnector.Cleanup();
