@@ -42,7 +42,7 @@ public class DataLogging : ViewModelBase
     public ICommand ResetViewCommand { get; }
 
     /// <summary>
-    /// Mirrors the communicator's Loading event through Rcm_FFtLive.
+    /// Mirrors the communicator's Loading event through Rcm_Loading.
     /// </summary>
     public bool IsLoading
     {
@@ -198,7 +198,7 @@ public class DataLogging : ViewModelBase
         // Set on the field rather than through SamleTimeSelection, so building the view model
         // sends no timer change to the communicator.
         _sampleTime = "2 sec";
-        rcm.Loading += Rcm_FFtLive;
+        rcm.Loading += Rcm_Loading;
         LoggingSince = "Never";
         RelayLastTriggered = "Never";
         RmsValues = new List<double>();
@@ -380,21 +380,21 @@ public class DataLogging : ViewModelBase
 
         if (saveFileDialog.ShowDialog() == true)
         {
-            StringBuilder line = new StringBuilder();
+            StringBuilder csv = new StringBuilder();
 
             // Fields are separated by semicolons. Timestamps and RMS numbers use the current
             // culture's format, and the relay column is True or False.
-            line.AppendLine("TimeStamp;Relay Triggered;TRMS");
+            csv.AppendLine("TimeStamp;Relay Triggered;TRMS");
             for (int i = 0; i < RmsValues.Count; i++)
             {
 
-                line.AppendLine(DateTimes[i].ToString() + ";" + RelayTriggeredValues[i] + ";" + RmsValues[i]);
+                csv.AppendLine(DateTimes[i].ToString() + ";" + RelayTriggeredValues[i] + ";" + RmsValues[i]);
 
             }
 
             // Replaces any existing file of that name; nothing is written if the dialog is
             // cancelled.
-            File.WriteAllText(saveFileDialog.FileName, line.ToString());
+            File.WriteAllText(saveFileDialog.FileName, csv.ToString());
         }
 
 
@@ -417,7 +417,7 @@ public class DataLogging : ViewModelBase
         PlotModelLogging.ResetAllAxes();
         PlotModelLogging.InvalidatePlot(true);
     }
-    private void Rcm_FFtLive(object sender, bool e)
+    private void Rcm_Loading(object sender, bool e)
     {
         if (e == true)
         {
@@ -435,6 +435,6 @@ public class DataLogging : ViewModelBase
     public override void Dispose()
     {
         Messenger.UnregisterAll(this);
-        rcm.Loading -= Rcm_FFtLive;
+        rcm.Loading -= Rcm_Loading;
     }
 }

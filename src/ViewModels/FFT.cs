@@ -175,7 +175,7 @@ namespace Talrizo.RCM.ViewModels
             // Handlers are attached before the GetFftMeasurementSelection request at the end of the
             // constructor, so a selection the communicator reports through FftMeasurementSelection
             // is not missed.
-            rcm.Loading += Rcm_FFtLive;
+            rcm.Loading += Rcm_Loading;
             rcm.FftMeasurementSelection += Rcm_FftMeasurementSelection;
 
             StartFFTCommand = new RelayCommand(StartFFT);
@@ -282,7 +282,7 @@ namespace Talrizo.RCM.ViewModels
         /// Mirrors the communicator's Loading flag into IsLoading, notifying the view only when the
         /// value changes.
         /// </summary>
-        private void Rcm_FFtLive(object sender, bool e)
+        private void Rcm_Loading(object sender, bool e)
         {
             if (e)
             {
@@ -302,10 +302,10 @@ namespace Talrizo.RCM.ViewModels
         private void Rcm_FFtData(object sender, List<int> data)
         {
             var signalSeries = (LineSeries) PlotModelSignal.Series[0];
-            var fftSeris = (LineSeries) PlotModelFFT.Series[0];
+            var fftSeries = (LineSeries) PlotModelFFT.Series[0];
 
             signalSeries.Points.Clear();
-            fftSeris.Points.Clear();
+            fftSeries.Points.Clear();
 
             // Blocks longer than 2000 samples lose 1000 samples at each end, e.g. a 2 s block of
             // 168484 samples becomes 166484; shorter blocks are used whole. All later counts and
@@ -349,32 +349,32 @@ namespace Talrizo.RCM.ViewModels
             if (FFtTimeSelected == 20) resFactor = 3;
 
 
-            var complexNumbers = GetFFTComplexNumbers(data, resFactor);
+            var magnitudes = GetFFTMagnitudes(data, resFactor);
             // Keeps the first Count / 2 + 1 magnitudes and drops the mirrored upper half. Example:
             // 166484 samples padded by 10 give 1664840 magnitudes, of which 832421 are kept,
             // reaching Fs / 2 = 42121 Hz.
-            complexNumbers.RemoveRange(complexNumbers.Count / 2 + 1, complexNumbers.Count - (complexNumbers.Count / 2 + 1));
+            magnitudes.RemoveRange(magnitudes.Count / 2 + 1, magnitudes.Count - (magnitudes.Count / 2 + 1));
          
             // The list constructor copies the values, so the squaring below, which overwrites
-            // complexNumbers, leaves these magnitudes for plotting and for the peak search.
-            var item = new List<double>(complexNumbers);
+            // magnitudes, leaves this copy for plotting and for the peak search.
+            var plottedMagnitudes = new List<double>(magnitudes);
 
-            for (var index = 0; index < complexNumbers.Count; index++)
+            for (var index = 0; index < magnitudes.Count; index++)
             {
                 // Only the plotted copy has its first resFactor values halved; the band TRMS sums
                 // below use the unhalved magnitudes.
-                if (index < resFactor) item[index] = item[index] / 2;
+                if (index < resFactor) plottedMagnitudes[index] = plottedMagnitudes[index] / 2;
                 // Point spacing is Fs / (Count × resFactor), the bin width of the padded
                 // transform; with 166484 samples and factor 10 that is about 0.0506 Hz per index.
-                fftSeris.Points.Add(new DataPoint(index*(Fs/data.Count)/resFactor, item[index])); 
+                fftSeries.Points.Add(new DataPoint(index*(Fs/data.Count)/resFactor, plottedMagnitudes[index])); 
             }
 
 
             //max and peak
-            var max = item.Max();
+            var max = plottedMagnitudes.Max();
             // The frequency of the largest plotted value is its first index times the same
             // spacing; the peak is read after the halving above.
-            var frequency = item.IndexOf(max) * (Fs / data.Count) / resFactor;
+            var frequency = plottedMagnitudes.IndexOf(max) * (Fs / data.Count) / resFactor;
             // Peak-to-RMS ratio of a sinusoid.
             var rms = max / Math.Sqrt(2);
 
@@ -383,15 +383,15 @@ namespace Talrizo.RCM.ViewModels
             // resFactor removes the growth in summed squared magnitudes that comes from padding to
             // resFactor times the length, so the band sums come out as mean-square values of the
             // block.
-            for (var index = 0; index < complexNumbers.Count; index++)
+            for (var index = 0; index < magnitudes.Count; index++)
             {
                 if (index == 0)
                 {
-                    complexNumbers[index] = Math.Pow(complexNumbers[index], 2) / resFactor;
+                    magnitudes[index] = Math.Pow(magnitudes[index], 2) / resFactor;
                 }
                 else
                 {
-                    complexNumbers[index] = Math.Pow(complexNumbers[index] / Math.Sqrt(2), 2) / resFactor;
+                    magnitudes[index] = Math.Pow(magnitudes[index] / Math.Sqrt(2), 2) / resFactor;
                 }
             }
 
@@ -402,7 +402,7 @@ namespace Talrizo.RCM.ViewModels
             var fftTo2000 = 1;
             var fftTo20000 = 1;
 
-            for (var index = 0; index < complexNumbers.Count; index++)
+            for (var index = 0; index < magnitudes.Count; index++)
             {
                 // Same spacing as the plot: at about 0.0506 Hz per index, 100 Hz is first exceeded
                 // at index 1977, so the first band sums indices 0 to 1976.
@@ -428,11 +428,11 @@ namespace Talrizo.RCM.ViewModels
 
             // Each band's TRMS is the square root of the summed power shares below its cut-off
             // index (GetRange excludes the cut-off itself), formatted to one decimal place.
-            FFT_TRMS_DC_to_100Hz = Math.Sqrt((complexNumbers.GetRange(0,fftTo100Hz)).Sum()).ToString("F1")+  "mA";
-            FFT_TRMS_DC_to_2kHz = Math.Sqrt(complexNumbers.GetRange(0, fftTo2000).Sum()).ToString("F1") + "mA";
-            FFT_TRMS_DC_to_20kHz = Math.Sqrt(complexNumbers.GetRange(0, fftTo20000).Sum()).ToString("F1") + "mA";
+            FFT_TRMS_DC_to_100Hz = Math.Sqrt((magnitudes.GetRange(0,fftTo100Hz)).Sum()).ToString("F1")+  "mA";
+            FFT_TRMS_DC_to_2kHz = Math.Sqrt(magnitudes.GetRange(0, fftTo2000).Sum()).ToString("F1") + "mA";
+            FFT_TRMS_DC_to_20kHz = Math.Sqrt(magnitudes.GetRange(0, fftTo20000).Sum()).ToString("F1") + "mA";
             // The widest band sums every kept index, up to about Fs / 2 ≈ 42.1 kHz.
-            FFT_TRMS_DC_to_100kHz = Math.Sqrt(complexNumbers.Sum()).ToString("F1") + "mA";
+            FFT_TRMS_DC_to_100kHz = Math.Sqrt(magnitudes.Sum()).ToString("F1") + "mA";
 
 
 
@@ -492,7 +492,7 @@ namespace Talrizo.RCM.ViewModels
         /// values in all. Each is divided by Count / 2 of the unpadded count, so a sine of
         /// amplitude A gives about A at its bin whatever the padding.
         /// </summary>
-        private List<double> GetFFTComplexNumbers(List<int> input, int resFactor)
+        private List<double> GetFFTMagnitudes(List<int> input, int resFactor)
         {
             var arr = new Complex[input.Count * resFactor];
 
@@ -524,9 +524,7 @@ namespace Talrizo.RCM.ViewModels
         /// </summary>
         private void StartFFT()
         {
-            var fftTime = GetFFtTimeSelected();
-
-            rcm.StartFFT(fftTime);
+            rcm.StartFFT(GetFFtTimeSelected());
         }
 
         /// <summary>
@@ -640,7 +638,7 @@ namespace Talrizo.RCM.ViewModels
         public override void Dispose()
         {
             rcm.FFtData -= Rcm_FFtData;
-            rcm.Loading -= Rcm_FFtLive;
+            rcm.Loading -= Rcm_Loading;
             rcm.FftMeasurementSelection -= Rcm_FftMeasurementSelection;
         }
     }

@@ -231,7 +231,7 @@ namespace Talrizo.RCM.ViewModels
             this.rcm = rcm;
             // Event handlers are attached before the first requests below, so their replies are
             // not missed.
-            rcm.Loading += Rcm_FFtLive;
+            rcm.Loading += Rcm_Loading;
             rcm.Test += Rcm_Test;
             rcm.CustomName += Rcm_CustomName;
             rcm.FirmwareVersion += Rcm_FirmwareVersion;
@@ -377,7 +377,7 @@ namespace Talrizo.RCM.ViewModels
         /// Mirrors the communicator's Loading flag into IsLoading through its backing field,
         /// notifying the view only on change.
         /// </summary>
-        private void Rcm_FFtLive(object sender, bool e)
+        private void Rcm_Loading(object sender, bool e)
         {
             if (e)
             {
@@ -407,7 +407,7 @@ namespace Talrizo.RCM.ViewModels
         public override void Dispose()
         {
             Messenger.UnregisterAll(this);
-            rcm.Loading -= Rcm_FFtLive;
+            rcm.Loading -= Rcm_Loading;
             rcm.Test -= Rcm_Test;
             rcm.CustomName -= Rcm_CustomName;
             rcm.FirmwareVersion -= Rcm_FirmwareVersion;
