@@ -287,15 +287,15 @@ public class DataLogging : ViewModelBase
 
         // The port name is the token, so only status packages sent for this port reach the
         // handler; packages that arrive while not logging are dropped, not buffered.
-        Messenger.Register<StatusPackageMessage, string>(this, portName, (m, n) =>
+        Messenger.Register<StatusPackageMessage, string>(this, portName, (recipient, message) =>
         {
             if (IsLogging)
             {
-                RmsValues.Add(n.Value.RmsValue);
-                RelayTriggeredValues.Add(n.Value.RmsRelayTriggered);
+                RmsValues.Add(message.Value.RmsValue);
+                RelayTriggeredValues.Add(message.Value.RmsRelayTriggered);
                 DateTimes.Add(DateTime.Now);
 
-                if (n.Value.RmsRelayTriggered)
+                if (message.Value.RmsRelayTriggered)
                 {
                     // This runs after the new value was added, so [^2] is the previous sample and
                     // only a rising edge counts. Example: relay states false, true, true, false,
@@ -314,14 +314,14 @@ public class DataLogging : ViewModelBase
                 {
                     rmsSeries.Points.RemoveAt(0);
                 }
-                rmsSeries.Points.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.Now), n.Value.RmsValue));
+                rmsSeries.Points.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.Now), message.Value.RmsValue));
 
                 var relaySeries = (TwoColorLineSeries)PlotModelLogging.Series[1];
                 if (relaySeries.Points.Count >= 1000)
                 {
                     relaySeries.Points.RemoveAt(0);
                 }
-                relaySeries.Points.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.Now), n.Value.RmsRelayTriggered ? 1 : 0));
+                relaySeries.Points.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.Now), message.Value.RmsRelayTriggered ? 1 : 0));
 
                 // Passing true makes OxyPlot re-read the series points before redrawing.
                 PlotModelLogging.InvalidatePlot(true);

@@ -272,27 +272,27 @@ namespace Talrizo.RCM.ViewModels
             SerialNumber = rcm.GetSerialNumber();
 
             // Messages
-            Messenger.Register<StatusPackageMessage, string>(this, portName, (m, n) =>
+            Messenger.Register<StatusPackageMessage, string>(this, portName, (recipient, message) =>
             {
 
-                RMS = n.Value.RmsValue.ToString("F1") + "mA";
-                RelayTrip = n.Value.RmsRelayTriggered ? "Yes" : "No";
+                RMS = message.Value.RmsValue.ToString("F1") + "mA";
+                RelayTrip = message.Value.RmsRelayTriggered ? "Yes" : "No";
 
                 // Supply is OK only when UserError is 0, and temperature is OK only when
                 // InternalError is false; the same tests pick the red or white brushes below.
-                SupplyVoltage = n.Value.UserError == 0 ? "OK" : "ERROR";
-                Temperature = n.Value.InternalError ? "ERROR" : "OK";
+                SupplyVoltage = message.Value.UserError == 0 ? "OK" : "ERROR";
+                Temperature = message.Value.InternalError ? "ERROR" : "OK";
 
                 // The brushes are created on the UI thread through the dispatcher, because an
                 // unfrozen WPF brush can only be used on the thread that created it.
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
 
-                    TemperatureColor = n.Value.InternalError
+                    TemperatureColor = message.Value.InternalError
                     ? new SolidColorBrush(Colors.Red)
                     : new SolidColorBrush(Colors.White);
 
-                    SupplyVoltageColor = n.Value.UserError == 0
+                    SupplyVoltageColor = message.Value.UserError == 0
                     ? new SolidColorBrush(Colors.White)
                     : new SolidColorBrush(Colors.Red);
                 }));
@@ -300,7 +300,7 @@ namespace Talrizo.RCM.ViewModels
 
                 // The 500 mA and 1000 mA limits use the 0-2000 mA measuring range; every other
                 // limit uses the 0-400 mA range.
-                if (n.Value.RatedRcLimitSelection == "500 mA" || n.Value.RatedRcLimitSelection == "1000 mA")
+                if (message.Value.RatedRcLimitSelection == "500 mA" || message.Value.RatedRcLimitSelection == "1000 mA")
                 {
                     RangeMA = "0-2000mA";
                 }
@@ -309,14 +309,14 @@ namespace Talrizo.RCM.ViewModels
                     RangeMA = "0-400mA";
                 }
 
-                IEC = n.Value.RmsRelayValue.ToString("F1") + "mA";
+                IEC = message.Value.RmsRelayValue.ToString("F1") + "mA";
 
                 // Device values go straight into the backing fields, so the setters do not save
                 // them back to the device; SetProperty still notifies the view when a value
                 // changes.
-                SetProperty(ref _ratedRcLimitSelection, n.Value.RatedRcLimitSelection, "RatedRcLimitSelection");
-                SetProperty(ref _frequencyRangeSelection, n.Value.FrequencyRangeSelection, "FrequencyRangeSelection");
-                SetProperty(ref _integrationTimeSelection, n.Value.IntegrationTimeSelection, "IntegrationTimeSelection");
+                SetProperty(ref _ratedRcLimitSelection, message.Value.RatedRcLimitSelection, "RatedRcLimitSelection");
+                SetProperty(ref _frequencyRangeSelection, message.Value.FrequencyRangeSelection, "FrequencyRangeSelection");
+                SetProperty(ref _integrationTimeSelection, message.Value.IntegrationTimeSelection, "IntegrationTimeSelection");
             });
 
             // Starts the request chain: the name reply handled in Rcm_CustomName asks for the
